@@ -783,7 +783,7 @@ namespace MC4Device_Host
                 bool pwsresult = await PrepareWriteStructure_InRetryLoop(MC4AccessStructureID.CommandRegisters);
                 if (!pwsresult)
                     return false;
-                TaskProgressService.ProgressStep("MC4DeviceCore.WriteCommandRegisters_InRetryLoop");
+                ProtocolProgressService.ProgressStep("MC4DeviceCore.WriteCommandRegisters_InRetryLoop");
                 List<byte> packetstowrite = new List<byte>();
                 // The first pass sends every packet. Later passes send only the indexes that
                 // GetPacketCRCs_InRetryLoop refilled into this same list.
@@ -804,7 +804,7 @@ namespace MC4Device_Host
                         byte packetindex = (byte)(index + 1);
                         byte[] payload = DASCommandRegisters.Packets[index].GeneratePayloadFromRegisters();
                         await CommProtocol.WritePacket(MC4AccessStructureID.CommandRegisters, packetindex, payload);
-                        TaskProgressService.ProgressStep("MC4DeviceCore.WriteCommandRegisters_InRetryLoop");
+                        ProtocolProgressService.ProgressStep("MC4DeviceCore.WriteCommandRegisters_InRetryLoop");
                     }
                     CommProtocol.EndTransmitBlockFlowControl();
 
@@ -820,8 +820,8 @@ namespace MC4Device_Host
                     }
                     // Each mismatched packet will be sent again, so the progress total grows by
                     // that count to keep the bar consistent.
-                    TaskProgressService.ProgressIncTotalSteps("MC4DeviceCore.WriteCommandRegisters_InRetryLoop", crcmismatchcount);
-                    TaskProgressService.ProgressStep("MC4DeviceCore.WriteCommandRegisters_InRetryLoop");
+                    ProtocolProgressService.ProgressIncTotalSteps("MC4DeviceCore.WriteCommandRegisters_InRetryLoop", crcmismatchcount);
+                    ProtocolProgressService.ProgressStep("MC4DeviceCore.WriteCommandRegisters_InRetryLoop");
                 } while (aggregateLoopCounter < CommProtocol.AggregateOperationAttempts);
 
                 if (!crcsuccess)
@@ -829,7 +829,7 @@ namespace MC4Device_Host
                 // Accept is sent only once every packet CRC matches. The structure CRC is computed
                 // from the same register values that were written.
                 bool asresult = await AcceptStructure_InRetryLoop(MC4AccessStructureID.CommandRegisters, DASCommandRegisters.CalculateCRC());
-                TaskProgressService.ProgressStep("MC4DeviceCore.WriteCommandRegisters_InRetryLoop");
+                ProtocolProgressService.ProgressStep("MC4DeviceCore.WriteCommandRegisters_InRetryLoop");
                 return asresult;
             }
             finally
@@ -874,7 +874,7 @@ namespace MC4Device_Host
             await CommProtocol.ActivateROMImage(ROMCRC);
             DoCommStatus("");
             DoCommStatus("> Activation command sent");
-            TaskProgressService.ProgressStep("MC4DeviceCore.InternalActivateROMImageAsync");
+            ProtocolProgressService.ProgressStep("MC4DeviceCore.InternalActivateROMImageAsync");
         }
 
         public async Task ActivateROMIMageAsync()
@@ -887,7 +887,7 @@ namespace MC4Device_Host
             bool pwsresult = await PrepareWriteStructure_InRetryLoop(AROMblockindex);
             if (!pwsresult)
                 return false;
-            TaskProgressService.ProgressStep("MC4DeviceCore.WriteROMImageTransferBlock_InRetryLoop");
+            ProtocolProgressService.ProgressStep("MC4DeviceCore.WriteROMImageTransferBlock_InRetryLoop");
             int packetloopcount = 0;
             bool crcsuccess = false;
             List<byte> packetstowrite = new List<byte>();
@@ -909,7 +909,7 @@ namespace MC4Device_Host
                         await CommProtocol.WritePacket(AROMblockindex, packetindex, payload);
                     else
                         await CommProtocol.WritePacketSync(AROMblockindex, packetindex, payload);
-                    TaskProgressService.ProgressStep("MC4DeviceCore.WriteROMImageTransferBlock_InRetryLoop");
+                    ProtocolProgressService.ProgressStep("MC4DeviceCore.WriteROMImageTransferBlock_InRetryLoop");
                 }
                 CommProtocol.EndTransmitBlockFlowControl();
 
@@ -923,7 +923,7 @@ namespace MC4Device_Host
                     PacketCRCErrorCount += crcmismatchcount;
                     CodeSite.Write("PacketCRCErrorCount", PacketCRCErrorCount);
                     DoCommStatus(string.Format("** Transfer block [{0:X4}] ({1} of {2}) - CRC mismatch on packet ids: [{3}]", (UInt16)AROMblockindex, progressindex, progresstotal, string.Join(",", packetstowrite)));
-                    TaskProgressService.ProgressIncTotalSteps("MC4DeviceCore.WriteROMImageTransferBlock_InRetryLoop", crcmismatchcount);
+                    ProtocolProgressService.ProgressIncTotalSteps("MC4DeviceCore.WriteROMImageTransferBlock_InRetryLoop", crcmismatchcount);
                 }
                 else
                 {
@@ -931,7 +931,7 @@ namespace MC4Device_Host
                     crcsuccess = true;
                     break;   // success
                 }
-                TaskProgressService.ProgressStep("MC4DeviceCore.WriteROMImageTransferBlock_InRetryLoop");
+                ProtocolProgressService.ProgressStep("MC4DeviceCore.WriteROMImageTransferBlock_InRetryLoop");
             } while (packetloopcount < CommProtocol.AggregateOperationAttempts);
             if (!crcsuccess)
             {

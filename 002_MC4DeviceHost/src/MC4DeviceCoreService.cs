@@ -376,7 +376,7 @@ namespace MC4Device_Host
                 CodeSite.Write("ROMlength", ROMlength);
                 CodeSite.Write("ROMCRC", MC4.ROMCRC.ToString("X8"));
 
-                TaskProgressService.ProgressStep("MC4DeviceCoreService.UploadROMImageAsync A");
+                ProtocolProgressService.ProgressStep("MC4DeviceCoreService.UploadROMImageAsync A");
                 //--- Erase Flash ROM image buffer ---
                 if (MC4.EraseROMImageBuffer)
                 {
@@ -398,7 +398,7 @@ namespace MC4Device_Host
                     CodeSite.Send(CodeSiteMsgType.Red, "Error - ReadStructureAsync_ROMImageCRCList()");
                     MC4.DoCommStatus("Error - ReadStructureAsync_ROMImageCRCList()");
                 }
-                TaskProgressService.ProgressStep("MC4DeviceCoreService.UploadROMImageAsync B");
+                ProtocolProgressService.ProgressStep("MC4DeviceCoreService.UploadROMImageAsync B");
 
                 //--- Build list of ROM blocks and CRCs ---
                 MC4.DoCommStatus("> Build ROM image file transfer block list and CRC list");
@@ -418,7 +418,7 @@ namespace MC4Device_Host
                     TransferBlockList.Add(structure);
                     TransferBlocksCalcCRCList.Add(structure.CalculateCRC());
                 }
-                TaskProgressService.ProgressStep("MC4DeviceCoreService.UploadROMImageAsync C");
+                ProtocolProgressService.ProgressStep("MC4DeviceCoreService.UploadROMImageAsync C");
 
                 //--- Enter Setup loop until all the blocks are uploaded and verified ---
                 MC4.DoCommStatus("> Determine required ROM image blocks");
@@ -426,7 +426,7 @@ namespace MC4Device_Host
                 // Progress estimate: each mismatched block counts its packets plus 4 steps, plus 7
                 // fixed steps. E.g. 10 blocks of 8 packets give 10 * (8 + 4) + 7 = 127.
                 int expectedstepcount = crcmismatchindexes.Count * (TransferBlockList[0].Packets.Count + 1 + 3) + 3 + 4;
-                TaskProgressService.ProgressSetTotalSteps("MC4DeviceCore.UploadROMImageAsync", expectedstepcount);
+                ProtocolProgressService.ProgressUpdateTotalSteps("MC4DeviceCore.UploadROMImageAsync", expectedstepcount);
                 int loopcount = 0;
                 while (true)
                 {
@@ -444,15 +444,15 @@ namespace MC4Device_Host
                     // Blocks are written from the highest index down to 0.
                     for (int i = maxblockindex; i >= 0; i--)
                     {
-                        // Block i goes to structure ID SnR_2K_ROM_Transfer_A + i, so the transfer
+                        // Block i goes to structure ID ROMImageBlock00 + i, so the transfer
                         // IDs must be consecutive from that value.
-                        MC4AccessStructureID ROMblockindex = (MC4AccessStructureID)(MC4AccessStructureID.SnR_2K_ROM_Transfer_A + i);
+                        MC4AccessStructureID ROMblockindex = (MC4AccessStructureID)((int)MC4AccessStructureID.ROMImageBlock00 + i);
                         if (crcmismatchindexes.Contains(i))
                         {
                             currentmismatchindex++;
                             MC4.DoCommProgress("Write 2K ROM image block", currentmismatchindex, crcmismatchindexes.Count);
                             await MC4.WriteROMImageTransferBlock_InRetryLoop(ROMblockindex, TransferBlockList[i], currentmismatchindex, crcmismatchindexes.Count);
-                            TaskProgressService.ProgressStep("MC4DeviceCoreService.UploadROMImageAsync D");
+                            ProtocolProgressService.ProgressStep("MC4DeviceCoreService.UploadROMImageAsync D");
                         }
                         else
                         {
@@ -465,7 +465,7 @@ namespace MC4Device_Host
                     MC4.DoCommStatus("> Verify ROM image blocks");
                     // On later passes only the blocks that still mismatch are resent.
                     crcmismatchindexes = MC4.DASROMImageBufferCRCs.CheckROMImageBlockCRCs(TransferBlocksCalcCRCList);
-                    TaskProgressService.ProgressStep("MC4DeviceCoreService.UploadROMImageAsync E");
+                    ProtocolProgressService.ProgressStep("MC4DeviceCoreService.UploadROMImageAsync E");
 
                     //--- Can exit while loop? ---
                     if (crcmismatchindexes.Count == 0)
@@ -475,7 +475,7 @@ namespace MC4Device_Host
                     }
                     // Add steps for the blocks about to be resent so progress keeps within its
                     // total.
-                    TaskProgressService.ProgressIncTotalSteps("MC4DeviceCoreService.UploadROMImageAsync F", crcmismatchindexes.Count);
+                    ProtocolProgressService.ProgressIncTotalSteps("MC4DeviceCoreService.UploadROMImageAsync F", crcmismatchindexes.Count);
                 }
 
                 MC4.ROMImageUploaded = true;

@@ -1,11 +1,8 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using CommPackageReactive;
-using CommPackageReactive.Extensions;
 using Raize.CodeSiteLogging;
 using MC4Core;
-using MC4Data;
 
 namespace MC4Device_Host
 {

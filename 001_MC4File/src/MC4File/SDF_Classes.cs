@@ -530,8 +530,8 @@ namespace MC4File {
             value >>= 1;
             HasTriggeredHistory = (value & 0x1) == 0x1;             // xxxxxxx xxx
             value >>= 1;
-            value >>= 5;
-            Index = (int)value & 31; // xxxxxxx
+            value >>= 4;
+            Index = (int)value & 31; // bits 22..26
             value >>= 7;
             IsSlave = (value & 0x1) == 0x1;  // x
             value >>= 1;
