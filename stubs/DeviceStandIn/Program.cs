@@ -261,16 +261,21 @@ namespace DeviceStandIn
             }
         }
 
-        /// <summary>
-        /// Header (type, own address, structure, message ID, Param1..Param4 with the payload size
-        /// in Param3/Param4), payload, CRC over all before it, end marker.
-        /// </summary>
         void Reply(MC4DASMessageType AType, ushort AStructure, ushort AMsgID, byte AParam1, byte AParam2, byte[] APayload = null)
         {
-            APayload = APayload ?? new byte[0];
+            byte[] frame = MakeReply(AType, SlaveAddress, AStructure, AMsgID, AParam1, AParam2, APayload ?? new byte[0]);
+            Port.Write(frame, 0, frame.Length);
+        }
+
+        /// <summary>
+        /// Header (type, slave address, structure, message ID, Param1..Param4 with the payload
+        /// size in Param3/Param4), payload, CRC over all before it, end marker.
+        /// </summary>
+        public static byte[] MakeReply(MC4DASMessageType AType, ushort ASlave, ushort AStructure, ushort AMsgID, byte AParam1, byte AParam2, byte[] APayload)
+        {
             var frame = new List<byte>();
             frame.AddRange(BitConverter.GetBytes((uint)AType));
-            frame.AddRange(BitConverter.GetBytes(SlaveAddress));
+            frame.AddRange(BitConverter.GetBytes(ASlave));
             frame.AddRange(BitConverter.GetBytes(AStructure));
             frame.AddRange(BitConverter.GetBytes(AMsgID));
             frame.Add(AParam1);
@@ -279,7 +284,7 @@ namespace DeviceStandIn
             frame.AddRange(APayload);
             frame.AddRange(BitConverter.GetBytes(CRC32.CalcCRC(frame.ToArray(), frame.Count, 0xFFFFFFFF)));
             frame.AddRange(new byte[] { 0x00, 0xCE, 0xFA, 0xEF });
-            Port.Write(frame.ToArray(), 0, frame.Count);
+            return frame.ToArray();
         }
     }
 }

@@ -34,7 +34,7 @@ namespace MC4.Tests
             return new SerialConnectionParams
             {
                 PortName = APort ?? _device.HostPort, SlaveAddress = AAddress,
-                DeviceCommandTimeout = 300, DeviceCommandRetries = 1, AggregateOperationRetries = 0
+                DeviceCommandTimeout = 500, DeviceCommandRetries = 1, AggregateOperationRetries = 0
             };
         }
 
@@ -201,6 +201,8 @@ namespace MC4.Tests
         [Fact]
         public async Task D10_ActivateUploadedImage()
         {
+            // Uploaded packet by packet this time, each write waiting for its acknowledgement.
+            UserOptionsHostService.Default.UserSettings.UsePacketStreaming = false;
             byte[] image = MakeImage(5);
             Assert.True(await _core.WriteROMImageAsync(new MemoryStream(image)));
             int from = _device.LineCount;

@@ -6,8 +6,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using MC4Core;
-using MC4Device_Host;
 using Xunit;
 
 // The device tests share MC4DeviceCore.DefaultCore, and several tests read standard error.
@@ -15,29 +13,6 @@ using Xunit;
 
 namespace MC4.Tests
 {
-    static class Frames
-    {
-        /// <summary>
-        /// A reply as a device sends it: header with the payload size in Param3/Param4, payload,
-        /// CRC over all before it, end marker.
-        /// </summary>
-        public static byte[] Reply(MC4DASMessageType AType, ushort ASlave, ushort AStructure, ushort AMsgID, byte AParam1, byte AParam2, byte[] APayload)
-        {
-            var frame = new List<byte>();
-            frame.AddRange(BitConverter.GetBytes((uint)AType));
-            frame.AddRange(BitConverter.GetBytes(ASlave));
-            frame.AddRange(BitConverter.GetBytes(AStructure));
-            frame.AddRange(BitConverter.GetBytes(AMsgID));
-            frame.Add(AParam1);
-            frame.Add(AParam2);
-            frame.AddRange(BitConverter.GetBytes((ushort)APayload.Length));
-            frame.AddRange(APayload);
-            frame.AddRange(BitConverter.GetBytes(CRC32.CalcCRC(frame.ToArray(), frame.Count, 0xFFFFFFFF)));
-            frame.AddRange(new byte[] { 0x00, 0xCE, 0xFA, 0xEF });
-            return frame.ToArray();
-        }
-    }
-
     static class StdErr
     {
         public static async Task<string> Capture(Func<Task> AAction)

@@ -19,6 +19,14 @@ namespace MC4.Tests
 
         static string TempPath() => Path.Combine(Path.GetTempPath(), "mc4test-" + Guid.NewGuid() + ".sdf");
 
+        static string SavedFileWithData(out SDFFile AFile)
+        {
+            AFile = FileWithData();
+            AFile.FileName = TempPath();
+            AFile.SaveFile();
+            return AFile.FileName;
+        }
+
         static SDFFile FileWithData()
         {
             var file = new SDFFile(0xA1, 2, 3, 1.234f);
@@ -79,11 +87,7 @@ namespace MC4.Tests
         [Fact]
         public void F4_LoadFileFromDisk_ReadsRecordsAndTargetFollowsTheFile()
         {
-            string path = TempPath();
-            SDFFile saved = FileWithData();
-            saved.FileName = path;
-            saved.SaveFile();
-
+            string path = SavedFileWithData(out SDFFile saved);
             SDFFileService.LoadFileFromDisk(path);
             SDFFile loaded = SDFFileService.File;
             Assert.Equal(SDFFileSource.ExistingFile, SDFFileService.FileSource);
@@ -108,11 +112,7 @@ namespace MC4.Tests
         [Fact]
         public void F5_ReadFileHeader_GivesTheTarget()
         {
-            string path = TempPath();
-            SDFFile saved = FileWithData();
-            saved.FileName = path;
-            saved.SaveFile();
-
+            string path = SavedFileWithData(out _);
             TargetDevice target = SDFFileService.ReadFileHeader(path);
             Assert.Equal((0xA1u, 2u, 3u, 1.234f), (target.ProductCode, target.ProductRev, target.RegisterTableNumber, target.FirmwareVersion));
             Assert.Empty(SDFFileService.File.DeviceRecords);

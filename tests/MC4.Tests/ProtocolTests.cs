@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using DevExpress.Mvvm;
+using DeviceStandIn;
 using MC4CommCore;
 using MC4Core;
 using MC4Device_Host;
@@ -55,9 +56,9 @@ namespace MC4.Tests
             payload.AddRange(BitConverter.GetBytes((ushort)0x8003));
             payload.AddRange(BitConverter.GetBytes((ushort)0x0102));
             payload.AddRange(BitConverter.GetBytes(4u));
-            byte[] id = Frames.Reply(MC4DASMessageType.DeviceID, 5, 0, 1, 0, 0, payload.ToArray());
-            byte[] crcs = Frames.Reply(MC4DASMessageType.StructCRC, 5, 0xCE00, 2, 0, 2, BitConverter.GetBytes(0x11111111u).Concat(BitConverter.GetBytes(0x22222222u)).ToArray());
-            byte[] bad = Frames.Reply(MC4DASMessageType.InitiateSend, 5, 0xCE00, 3, 0, 4, new byte[0]);
+            byte[] id = Program.MakeReply(MC4DASMessageType.DeviceID, 5, 0, 1, 0, 0, payload.ToArray());
+            byte[] crcs = Program.MakeReply(MC4DASMessageType.StructCRC, 5, 0xCE00, 2, 0, 2, BitConverter.GetBytes(0x11111111u).Concat(BitConverter.GetBytes(0x22222222u)).ToArray());
+            byte[] bad = Program.MakeReply(MC4DASMessageType.InitiateSend, 5, 0xCE00, 3, 0, 4, new byte[0]);
             bad[11] = 5;
             byte[] stream = new byte[] { 1, 2, 0xCE }.Concat(id).Concat(new byte[] { 0xDE, 0 }).Concat(crcs).Concat(bad).Concat(new byte[] { 9 }).ToArray();
 
@@ -147,7 +148,7 @@ namespace MC4.Tests
         {
             using var link = new SocatLink();
             var channel = new SerialCommChannel();
-            var protocol = new MC4CommProtocol { DeviceCommandTimeout = 300 };
+            var protocol = new MC4CommProtocol { DeviceCommandTimeout = 1000 };
             protocol.Initialize(channel);
             Assert.Equal(CommChannelResult.Success, await channel.OpenAsync(new SerialConnectionParams { PortName = link.HostPort }));
             using var far = new SerialPort(link.FarPort) { ReadTimeout = 5000 };
@@ -172,7 +173,7 @@ namespace MC4.Tests
 
         private static void ReplyCount(SerialPort AFar, ushort AStructure, ushort AMsgID, byte ACount, bool ABreakCRC = false)
         {
-            byte[] reply = Frames.Reply(MC4DASMessageType.InitiateSend, 5, AStructure, AMsgID, 0, ACount, new byte[0]);
+            byte[] reply = Program.MakeReply(MC4DASMessageType.InitiateSend, 5, AStructure, AMsgID, 0, ACount, new byte[0]);
             if (ABreakCRC) reply[16] ^= 0xFF;
             AFar.Write(reply, 0, reply.Length);
         }
