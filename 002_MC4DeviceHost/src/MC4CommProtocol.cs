@@ -61,17 +61,20 @@ namespace MC4Device_Host
         }
 
         #region Commands
-        public async Task<MC4MsgResponse_DeviceID> ReadDeviceID()
+        public Task<MC4MsgResponse_DeviceID> ReadDeviceID()
         {
-            var rec = NewMessageRec(MC4AccessStructureID.NoneSpecified);
-            rec.SentBytes = MC4ProtocolMessageHelper.MakeMessage_ReadDeviceID(ProtocolSlaveAddress, (ushort)rec.MessageID);
-            return (MC4MsgResponse_DeviceID)(await SendAndCollect(rec)).First();
+            return ReadDeviceIDAt(ProtocolSlaveAddress);
         }
 
-        public async Task<MC4MsgResponse_DeviceID> ReadDeviceIDBroadcast()
+        public Task<MC4MsgResponse_DeviceID> ReadDeviceIDBroadcast()
+        {
+            return ReadDeviceIDAt(BroadcastAddress);
+        }
+
+        private async Task<MC4MsgResponse_DeviceID> ReadDeviceIDAt(ushort ASlaveAddress)
         {
             var rec = NewMessageRec(MC4AccessStructureID.NoneSpecified);
-            rec.SentBytes = MC4ProtocolMessageHelper.MakeMessage_ReadDeviceID(BroadcastAddress, (ushort)rec.MessageID);
+            rec.SentBytes = MC4ProtocolMessageHelper.MakeMessage_ReadDeviceID(ASlaveAddress, (ushort)rec.MessageID);
             return (MC4MsgResponse_DeviceID)(await SendAndCollect(rec)).First();
         }
 
@@ -84,15 +87,10 @@ namespace MC4Device_Host
             int[] baudrates = new[] { _channel.BaudRate }.Concat(SerialConnectionParams.BaudRates).Distinct().ToArray();
             foreach (int baudrate in baudrates)
             {
-                var rec = NewMessageRec(MC4AccessStructureID.NoneSpecified);
-                rec.BaudRates = baudrates;
-                rec.SentBytes = MC4ProtocolMessageHelper.MakeMessage_ReadDeviceID(BroadcastAddress, (ushort)rec.MessageID);
                 _channel.BaudRate = baudrate;
                 try
                 {
-                    var response = (MC4MsgResponse_DeviceID)(await SendAndCollect(rec)).First();
-                    rec.ResponseBaudRate = baudrate;
-                    return response;
+                    return await ReadDeviceIDBroadcast();
                 }
                 catch (ProtocolResponseNotReceivedException)
                 {
