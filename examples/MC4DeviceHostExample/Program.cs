@@ -28,6 +28,12 @@ class Program
 
         await MC4DeviceCoreService.CheckDeviceConnectionExpress(serialparams);
         Console.WriteLine("Express: " + MC4DeviceCoreService.ConnectedDeviceInfo);
+        // Neither check found a device: the library has shown its dialogs, so stop here.
+        if (MC4DeviceCoreService.ConnectedDeviceInfo == "")
+        {
+            Environment.ExitCode = 1;
+            return;
+        }
 
         bool sent = await MC4DeviceCoreService.SendDeviceCommandCore(MC4DeviceCommandType.SetRealDate, 14, 12, 2026);
         Console.WriteLine("Command sent: " + sent);
