@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -25,6 +26,18 @@ namespace MC4.Tests
             AFile.FileName = TempPath();
             AFile.SaveFile();
             return AFile.FileName;
+        }
+
+        /// <summary>
+        /// Read-only for every user: root opens files whatever their mode, so as root the file is
+        /// also made immutable. Clearing lifts only that flag, which is enough to delete the file.
+        /// </summary>
+        static void SetReadOnly(string APath, bool AReadOnly)
+        {
+            if (AReadOnly)
+                File.SetAttributes(APath, FileAttributes.ReadOnly);
+            if (Environment.IsPrivilegedProcess)
+                Process.Start("chattr", new[] { AReadOnly ? "+i" : "-i", APath }).WaitForExit();
         }
 
         static SDFFile FileWithData()
@@ -95,7 +108,20 @@ namespace MC4.Tests
             Assert.Equal(new byte[] { 6, 7, 8 }, loaded.DeviceRecords[0].GroupRecords[1].recordsdata);
             Assert.Equal("00A10002_3", loaded.Target.TargetIDString);
             Assert.Equal(1.234f, loaded.Target.FirmwareVersion);
-            File.Delete(path);
+
+            // A read-only file loads the same.
+            SetReadOnly(path, true);
+            try
+            {
+                Assert.Throws<UnauthorizedAccessException>(() => File.OpenWrite(path));
+                SDFFileService.LoadFileFromDisk(path);
+                Assert.Equal(saved.AsByteArray(), SDFFileService.File.AsByteArray());
+            }
+            finally
+            {
+                SetReadOnly(path, false);
+                File.Delete(path);
+            }
         }
 
         [Fact]
@@ -113,10 +139,18 @@ namespace MC4.Tests
         public void F5_ReadFileHeader_GivesTheTarget()
         {
             string path = SavedFileWithData(out _);
-            TargetDevice target = SDFFileService.ReadFileHeader(path);
-            Assert.Equal((0xA1u, 2u, 3u, 1.234f), (target.ProductCode, target.ProductRev, target.RegisterTableNumber, target.FirmwareVersion));
-            Assert.Empty(SDFFileService.File.DeviceRecords);
-            File.Delete(path);
+            SetReadOnly(path, true);
+            try
+            {
+                TargetDevice target = SDFFileService.ReadFileHeader(path);
+                Assert.Equal((0xA1u, 2u, 3u, 1.234f), (target.ProductCode, target.ProductRev, target.RegisterTableNumber, target.FirmwareVersion));
+                Assert.Empty(SDFFileService.File.DeviceRecords);
+            }
+            finally
+            {
+                SetReadOnly(path, false);
+                File.Delete(path);
+            }
         }
 
         [Fact]

@@ -195,7 +195,7 @@ namespace MC4File
         /// <param name="filename">Name of the file.</param>
         public void ReadFromFile(string filename)
         {
-            using (FileStream filestream = new FileStream(filename, FileMode.Open))
+            using (FileStream filestream = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 ReadFromFileStream(filestream);
             }
@@ -524,9 +524,14 @@ namespace MC4File
 
             FileStream file;
             file = new FileStream(AFilename, FileMode.Create);
-            file.Write(bytes, 0, bytes.Length);
-
-            file.Close();
+            try
+            {
+                file.Write(bytes, 0, bytes.Length);
+            }
+            finally
+            {
+                file.Close();
+            }
         }
 
         #region IDisposable Support

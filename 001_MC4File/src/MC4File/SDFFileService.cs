@@ -66,7 +66,7 @@ namespace MC4File
         /// </summary>
         public static TargetDevice ReadFileHeader(string AFileName)
         {
-            FileStream file = new FileStream(AFileName, FileMode.Open);
+            using FileStream file = new FileStream(AFileName, FileMode.Open, FileAccess.Read);
             File = new SDFFile();
             File.FileName = AFileName;
 
@@ -74,7 +74,7 @@ namespace MC4File
 
             int bytelen = hdrrecord.AsByteArray().Length;
             byte[] databytes = new byte[bytelen];
-            file.Read(databytes, 0, bytelen);
+            file.ReadExactly(databytes, 0, bytelen);
             file.Close();
 
             hdrrecord.PopulateFrom(databytes, 0);
