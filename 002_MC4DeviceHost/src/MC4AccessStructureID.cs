@@ -24,11 +24,7 @@ namespace MC4Device_Host
         SoftwareRealtime = 49200,
         TCRfile = 49216,
         TCRadoption = 49248,
-        /// <summary>
-        /// 3200 (0x0C80) lies outside the 0xC0xx range of its neighbours, so any range test that
-        /// assumes every structure ID is at least 0xC000 will reject this member.
-        /// </summary>
-        T1calibration = 3200,
+        T1calibration = 49280,
         T1units = 49290,
         DOUTunits = 49296,
         BluetoothConfig = 49408,

@@ -75,17 +75,21 @@ namespace MC4Device_Host
                 int iAttemptCounter = 0;
                 try
                 {
-                    iAttemptCounter++;
-                    try
+                    do
                     {
-                        await MC4.ConnectToDeviceAsync(true);
-                    }
-                    catch
-                    {
-                        iAttemptsRemaining--;
-                        if (iAttemptCounter > 1) Messenger.Default.Send(new CommProtocolEventMessage(CommProtocolEventMessageType.RetryStarted, iAttemptCounter - 1, MC4.SerialParameters.AggregateOperationRetries));
-                        if (iAttemptsRemaining == 0) throw;
-                    }
+                        iAttemptCounter++;
+                        try
+                        {
+                            await MC4.ConnectToDeviceAsync(true);
+                            break;
+                        }
+                        catch
+                        {
+                            iAttemptsRemaining--;
+                            if (iAttemptCounter > 1) Messenger.Default.Send(new CommProtocolEventMessage(CommProtocolEventMessageType.RetryStarted, iAttemptCounter - 1, MC4.SerialParameters.AggregateOperationRetries));
+                            if (iAttemptsRemaining == 0) throw;
+                        }
+                    } while (true);
                 }
                 catch (Exception ex)
                 {
@@ -186,16 +190,21 @@ namespace MC4Device_Host
                 int iAttemptCounter = 0;
                 try
                 {
-                    try
+                    do
                     {
-                        await MC4.ExpressConnectToDeviceAsync();
-                    }
-                    catch
-                    {
-                        iAttemptsRemaining--;
-                        if (iAttemptCounter > 1) Messenger.Default.Send(new CommProtocolEventMessage(CommProtocolEventMessageType.RetryStarted, iAttemptCounter - 1, MC4.SerialParameters.AggregateOperationRetries));
-                        if (iAttemptsRemaining == 0) throw;
-                    }
+                        iAttemptCounter++;
+                        try
+                        {
+                            await MC4.ExpressConnectToDeviceAsync();
+                            break;
+                        }
+                        catch
+                        {
+                            iAttemptsRemaining--;
+                            if (iAttemptCounter > 1) Messenger.Default.Send(new CommProtocolEventMessage(CommProtocolEventMessageType.RetryStarted, iAttemptCounter - 1, MC4.SerialParameters.AggregateOperationRetries));
+                            if (iAttemptsRemaining == 0) throw;
+                        }
+                    } while (true);
                 }
                 catch (Exception ex)
                 {

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
 using MC4CommCore;
 using MC4Core;
 using MC4Data_Host;
 using MC4Device_Host;
+using DeviceStandIn;
 using Xunit;
 
 namespace MC4.Tests
@@ -36,6 +38,44 @@ namespace MC4.Tests
                 PortName = APort ?? _device.HostPort, SlaveAddress = AAddress,
                 DeviceCommandTimeout = 500, DeviceCommandRetries = 1, AggregateOperationRetries = 0
             };
+        }
+
+        /// <summary>
+        /// One request per attempt, and one more attempt after a failed one.
+        /// </summary>
+        private SerialConnectionParams RetryParams(string APort)
+        {
+            var serialparams = Params(APort: APort);
+            serialparams.DeviceCommandTimeout = 200;
+            serialparams.DeviceCommandRetries = 0;
+            serialparams.AggregateOperationRetries = 1;
+            return serialparams;
+        }
+
+        /// <summary>
+        /// The test as the device on a raw socat link: the first AUnanswered requests get no reply,
+        /// the next gets serial 4242 at slave address 5 with active baud index 5. Returns what the
+        /// host showed on standard error.
+        /// </summary>
+        private static async Task<string> WithDeviceOnRawLink(int AUnanswered, Func<string, Task> AHost)
+        {
+            using var link = new SocatLink();
+            using var far = new SerialPort(link.FarPort) { ReadTimeout = 10000 };
+            far.Open();
+            var payload = new List<byte>();
+            payload.AddRange(BitConverter.GetBytes((ushort)0xA1));
+            payload.AddRange(BitConverter.GetBytes((ushort)3));
+            payload.AddRange(new byte[12]);
+            foreach (uint value in new uint[] { 1234, 4242, 0, 0, 5 }) payload.AddRange(BitConverter.GetBytes(value));
+            var device = Task.Run(() =>
+            {
+                for (int i = 0; i < AUnanswered; i++) ProtocolTests.ReadRequestID(far);
+                byte[] reply = Program.MakeReply(MC4DASMessageType.DeviceID, StandInFixture.Address, 0, ProtocolTests.ReadRequestID(far), 0, 0, payload.ToArray());
+                far.Write(reply, 0, reply.Length);
+            });
+            string errors = await StdErr.Capture(() => AHost(link.HostPort));
+            await device;
+            return errors;
         }
 
         public async Task InitializeAsync()
@@ -102,6 +142,15 @@ namespace MC4.Tests
             await _core.ExpressConnectToDeviceAsync();
             Assert.True(_core.IsConnected);
             Assert.Equal((StandInFixture.Address, 9600), (_core.SerialParameters.SlaveAddress, _core.SerialParameters.BaudRate));
+
+            // Baud index 5 is the rate after 9600.
+            await WithDeviceOnRawLink(0, async port =>
+            {
+                _core.SerialParameters = Params(9, port);
+                await _core.ExpressConnectToDeviceAsync();
+                await _core.DisconnectDeviceAsync();
+            });
+            Assert.Equal(14400, _core.SerialParameters.BaudRate);
         }
 
         [Fact]
@@ -115,6 +164,11 @@ namespace MC4.Tests
             Assert.Equal((_device.HostPort, (ushort)5, 777u), (MRUConnectionsService.Default.Items[0].PortName, MRUConnectionsService.Default.Items[0].SlaveAddress, MRUConnectionsService.Default.Items[0].SerialNumber1));
             Assert.Equal("00A10001_3", TargetPlatformService.CurrentTargetDevice.TargetIDString);
             Assert.Equal(1.234f, TargetPlatformService.CurrentTargetDevice.FirmwareVersion);
+
+            // A first attempt with no reply is retried when the settings allow a retry.
+            errors = await WithDeviceOnRawLink(1, port => MC4DeviceCoreService.CheckDeviceConnection(RetryParams(port)));
+            Assert.Equal("", errors);
+            Assert.StartsWith("Serial No. 4242 at Slave Address 5 on ", MC4DeviceCoreService.ConnectedDeviceInfo);
         }
 
         [Fact]
@@ -148,6 +202,13 @@ namespace MC4.Tests
             Assert.Equal("", errors);
             Assert.Equal($"Serial No. 777 at Slave Address 5 on {_device.HostPort} 9600,8,N,1", MC4DeviceCoreService.ConnectedDeviceInfo);
             Assert.Equal(1.234f, TargetPlatformService.CurrentTargetDevice.FirmwareVersion);
+
+            // A first search with no reply at any rate is retried, and the device's baud index 5 is
+            // taken as the rate after 9600.
+            errors = await WithDeviceOnRawLink(SerialConnectionParams.BaudRates.Distinct().Count(), port => MC4DeviceCoreService.CheckDeviceConnectionExpress(RetryParams(port)));
+            Assert.Equal("", errors);
+            Assert.StartsWith("Serial No. 4242 at Slave Address 5 on ", MC4DeviceCoreService.ConnectedDeviceInfo);
+            Assert.EndsWith(" 14400,8,N,1", MC4DeviceCoreService.ConnectedDeviceInfo);
         }
 
         [Fact]

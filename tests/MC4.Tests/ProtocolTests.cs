@@ -164,7 +164,7 @@ namespace MC4.Tests
             }
         }
 
-        private static ushort ReadRequestID(SerialPort AFar)
+        internal static ushort ReadRequestID(SerialPort AFar)
         {
             var request = new byte[22];
             AFar.BaseStream.ReadExactly(request, 0, request.Length);

@@ -11,7 +11,7 @@ namespace MC4CommCore
         /// <summary>
         /// Indexed by the baud index a device reports, the same table as MC4DeviceCore's.
         /// </summary>
-        public static readonly int[] BaudRates = new int[] { 300, 1200, 2400, 4800, 9600, 9600, 19200, 38400, 57600, 115200 };
+        public static readonly int[] BaudRates = new int[] { 300, 1200, 2400, 4800, 9600, 14400, 19200, 38400, 57600, 115200 };
 
         public string PortName { get; set; } = "";
         public int BaudRate { get; set; } = 9600;
