@@ -4,11 +4,11 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
+using DeviceStandIn;
 using MC4CommCore;
 using MC4Core;
 using MC4Data_Host;
 using MC4Device_Host;
-using DeviceStandIn;
 using Xunit;
 
 namespace MC4.Tests
