@@ -88,7 +88,7 @@ namespace MC4Device_Host
         public MC4MsgResponse_DeviceID DeviceIDResponse { get; set; } = null;
         #endregion
         #region NON-INTERFACE ROWS
-        private int[] baudrates = new int[] { 300, 1200, 2400, 4800, 9600, 14400, 19200, 38400, 57600, 115200 };
+        private int[] baudrates = SerialConnectionParams.BaudRates;
         #endregion
         #region CONSTRUCTORS
         // for permanent debug code

@@ -9,7 +9,7 @@ namespace MC4CommCore
     public class SerialConnectionParams
     {
         /// <summary>
-        /// Indexed by the baud index a device reports, the same table as MC4DeviceCore's.
+        /// Indexed by the baud index a device reports. MC4DeviceCore reads the same table.
         /// </summary>
         public static readonly int[] BaudRates = new int[] { 300, 1200, 2400, 4800, 9600, 14400, 19200, 38400, 57600, 115200 };
 
