@@ -17,8 +17,8 @@ namespace MC4.Tests
     public class DeviceCollection : ICollectionFixture<StandInFixture> { }
 
     /// <summary>
-    /// Jobs D3 to D11 through MC4DeviceCore and MC4DeviceCoreService, over a socat link to the
-    /// device stand-in.
+    /// Connecting, identifying, structure reads, commands, ROM upload and abort through
+    /// MC4DeviceCore and MC4DeviceCoreService, over a socat link to the device stand-in.
     /// </summary>
     [Collection("Device")]
     public class DeviceTests : IAsyncLifetime
@@ -100,7 +100,7 @@ namespace MC4.Tests
         private static byte[] MakeImage(int ASeed)
         {
             var image = new byte[512 * 1024];
-            new Random(ASeed).NextBytes(image.AsSpan(2048 * ASeed, 3000));
+            new Random(ASeed).NextBytes(image.AsSpan(DAS_ROM2KTransferBlock.BlockSize * ASeed, 3000));
             int length = image.Length - 8;
             BitConverter.GetBytes((uint)length).CopyTo(image, length);
             BitConverter.GetBytes(CRC32.CalcCRC(image, length, 0xFFFFFFFF)).CopyTo(image, length + 4);
@@ -108,7 +108,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D3_ConnectAndDisconnect()
+        public async Task ConnectAndDisconnect()
         {
             await _core.DisconnectDeviceAsync();
             Assert.False(_core.IsConnected);
@@ -126,7 +126,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D4_IdentifyTheDevice()
+        public async Task IdentifyTheDevice()
         {
             Assert.True(await _core.GetDeviceIdentificationAsync());
             Assert.Equal((0xA1, 3, 1234u), (_core.DeviceIDResponse.ProductCode, _core.DeviceIDResponse.RegisterTableVersion, _core.DeviceIDResponse.FirmwareVersion));
@@ -154,7 +154,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D5_CheckDeviceConnection()
+        public async Task CheckDeviceConnection()
         {
             MRUConnectionsService.Default.Items.Clear();
             string errors = await StdErr.Capture(() => MC4DeviceCoreService.CheckDeviceConnection(Params()));
@@ -172,7 +172,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D5_CheckDeviceConnection_ErrorDialogs()
+        public async Task CheckDeviceConnection_ErrorDialogs()
         {
             string errors = await StdErr.Capture(() => MC4DeviceCoreService.CheckDeviceConnection(Params(9)));
             Assert.Contains("No response from device after 1 attempts", errors);
@@ -194,7 +194,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D6_CheckDeviceConnectionExpress()
+        public async Task CheckDeviceConnectionExpress()
         {
             var serialparams = Params(9);
             serialparams.BaudRate = 1200;
@@ -212,7 +212,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D7_ReadStructure_StreamedAndPacketByPacket()
+        public async Task ReadStructure_StreamedAndPacketByPacket()
         {
             foreach (bool streaming in new[] { true, false })
             {
@@ -229,7 +229,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D8_SendDeviceCommand()
+        public async Task SendDeviceCommand()
         {
             int from = _device.LineCount;
             Assert.True(await MC4DeviceCoreService.SendDeviceCommandCore(MC4DeviceCommandType.SetRealTime, 23, 45, 6));
@@ -240,7 +240,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D9_UploadROMImage_WritesOnlyDifferingBlocks()
+        public async Task UploadROMImage_WritesOnlyDifferingBlocks()
         {
             byte[] image = MakeImage(3);
             int from = _device.LineCount;
@@ -260,7 +260,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D10_ActivateUploadedImage()
+        public async Task ActivateUploadedImage()
         {
             // Uploaded packet by packet this time, each write waiting for its acknowledgement.
             UserOptionsHostService.Default.UserSettings.UsePacketStreaming = false;
@@ -272,7 +272,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D11_AbortFailsCommandsUntilReset()
+        public async Task AbortFailsCommandsUntilReset()
         {
             MC4DeviceCoreService.AbortCommunications();
             Assert.True(MC4DeviceCoreService.IsAbortTriggered);

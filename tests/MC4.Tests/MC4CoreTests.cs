@@ -33,7 +33,7 @@ namespace MC4.Tests
             Assert.Equal(crcs.AsByteArray(), copy.AsByteArray());
             Assert.Equal(2, new DAS_ROMImageBufferCRCs().Packets[0].PopulateRegistersFromPayloadExt(new byte[10]));
 
-            byte[] image = Enumerable.Range(0, 2048).Select(i => (byte)(i * 7)).ToArray();
+            byte[] image = Enumerable.Range(0, DAS_ROM2KTransferBlock.BlockSize).Select(i => (byte)(i * 7)).ToArray();
             var block = new DAS_ROM2KTransferBlock();
             block.PopulateFromStream(new MemoryStream(image));
             Assert.All(block.Packets, p => Assert.True(p.GeneratePayloadFromRegisters().Length <= 71));
@@ -50,7 +50,7 @@ namespace MC4.Tests
         public void DASCRCChecks_GiveMismatchedPacketsAndBlocks()
         {
             var block = new DAS_ROM2KTransferBlock();
-            block.PopulateFromStream(new MemoryStream(Enumerable.Range(0, 2048).Select(i => (byte)i).ToArray()));
+            block.PopulateFromStream(new MemoryStream(Enumerable.Range(0, DAS_ROM2KTransferBlock.BlockSize).Select(i => (byte)i).ToArray()));
             var devicecrcs = block.Packets.Select(p => { byte[] b = p.GeneratePayloadFromRegisters(); return CRC32.CalcCRC(b, b.Length, 0xFFFFFFFF); }).ToList();
             Assert.Empty(block.CheckPacketCRCs(devicecrcs));
             devicecrcs[2] ^= 1;

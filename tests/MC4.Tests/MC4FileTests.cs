@@ -49,7 +49,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F1_CreateNewFile_HeaderHoldsTargetWithSizesAndCRC()
+        public void CreateNewFile_HeaderHoldsTargetWithSizesAndCRC()
         {
             SDFFileService.CreateNewFile(new TargetDevice(0xA1, 2, 3) { FirmwareVersion = 1.5f });
             SDFFile file = SDFFileService.File;
@@ -62,7 +62,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F2_ImportAndAppend_RedoCountsSizesAndCRCs()
+        public void ImportAndAppend_RedoCountsSizesAndCRCs()
         {
             SDFFile file = FileWithData();
             SDF_DeviceRecord device = Assert.Single(file.DeviceRecords);
@@ -83,7 +83,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F3_SaveFile_WritesTheFileAndABlankNameThrows()
+        public void SaveFile_WritesTheFileAndABlankNameThrows()
         {
             string path = TempPath();
             SDFFileService.CreateNewFile(new TargetDevice(0xA1, 2, 3));
@@ -98,7 +98,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F4_LoadFileFromDisk_ReadsRecordsAndTargetFollowsTheFile()
+        public void LoadFileFromDisk_ReadsRecordsAndTargetFollowsTheFile()
         {
             string path = SavedFileWithData(out SDFFile saved);
             SDFFileService.LoadFileFromDisk(path);
@@ -125,7 +125,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F4_GroupByteCountPastTheDataThrows()
+        public void GroupByteCountPastTheDataThrows()
         {
             byte[] bytes = FileWithData().AsByteArray();
             int headerlength = new SDF_HeaderRecord_S3100().AsByteArray().Length;
@@ -136,7 +136,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F5_ReadFileHeader_GivesTheTarget()
+        public void ReadFileHeader_GivesTheTarget()
         {
             string path = SavedFileWithData(out _);
             SetReadOnly(path, true);
@@ -154,7 +154,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F6_CloneIsADeepCopy()
+        public void CloneIsADeepCopy()
         {
             SDFFile source = FileWithData();
             SDFFile clone = source.Clone();
@@ -166,7 +166,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F7_HeaderFields_ReadAndSet()
+        public void HeaderFields_ReadAndSet()
         {
             var file = new SDFFile(1, 1, 1, 1f);
             file.Header_ProductName = "A name longer than twenty bytes";
@@ -191,7 +191,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F8_DataFlagDecode_RoundTripKeepsIndexAndTopFlags()
+        public void DataFlagDecode_RoundTripKeepsIndexAndTopFlags()
         {
             var flags = new DataFlagDecode { HasSystemConfiguration = true, HasEvents = true };
             Assert.Equal(0x00000101u, flags.GetValue());
@@ -206,7 +206,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F8_RecordPreviewDecode_LayoutAndRoundTrip()
+        public void RecordPreviewDecode_LayoutAndRoundTrip()
         {
             var preview = new RecordPreviewDecode { IsSlave = true, Index = 3, IsActive = true, HasInterval = true };
             Assert.Equal(0x8381, preview.GetValue());
@@ -217,7 +217,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F8_RealDateTimeDecode_UInt64RoundTrip()
+        public void RealDateTimeDecode_UInt64RoundTrip()
         {
             var stamp = new RealDateTimeDecode { Day = 14, Month = 12, Year = 2026, Hundredth = 5, Second = 30, Minute = 45, Hour = 23 };
             var back = new RealDateTimeDecode();
@@ -227,7 +227,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void F9_AssemblyExtensions()
+        public void AssemblyExtensions()
         {
             var name = new AssemblyName("A_00A10002_3") { Version = new Version(1, 0, 0, 4321) };
             AssemblyBuilder assembly = AssemblyBuilder.DefineDynamicAssembly(name, AssemblyBuilderAccess.Run);

@@ -25,7 +25,7 @@ namespace MC4.Tests
         static readonly byte[] EndMarker = { 0x00, 0xCE, 0xFA, 0xEF };
 
         [Fact]
-        public void D1_MakeMessage_HeaderCRCPayloadEndMarker()
+        public void MakeMessage_HeaderCRCPayloadEndMarker()
         {
             byte[] id = MC4ProtocolMessageHelper.MakeMessage_ReadDeviceID(5, 0x1234);
             Assert.Equal(new byte[] { 0x00, 0xDE, 0xCA, 0xFA, 5, 0, 0, 0, 0x34, 0x12, 0, 0, 0, 0 }, id.Take(14));
@@ -46,7 +46,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void D2_ExtractMessageResponses_CutsRepliesOutOfNoise()
+        public void ExtractMessageResponses_CutsRepliesOutOfNoise()
         {
             var payload = new List<byte>();
             payload.AddRange(BitConverter.GetBytes((ushort)0xA1));
@@ -75,34 +75,34 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public void D12_ProgressAndCommStatusMessages()
+        public void ProgressAndCommStatusMessages()
         {
             var progress = new List<int>();
             var status = new List<BaseDeviceProxyCommEventMessage>();
-            Messenger.Default.Register<ProtocolProgressEventMessage>(this, m => { if (m.Message == "D12") progress.Add((int)m.Param1); });
-            Messenger.Default.Register<BaseDeviceProxyCommEventMessage>(this, m => { if (m.Msg.StartsWith("D12")) status.Add(m); });
+            Messenger.Default.Register<ProtocolProgressEventMessage>(this, m => { if (m.Message == "ProgressTest") progress.Add((int)m.Param1); });
+            Messenger.Default.Register<BaseDeviceProxyCommEventMessage>(this, m => { if (m.Msg.StartsWith("ProgressTest")) status.Add(m); });
 
-            ProtocolProgressService.ProgressInitialize("D12");
-            ProtocolProgressService.ProgressUpdateTotalSteps("D12", 8);
-            ProtocolProgressService.ProgressStep("D12", 3);
-            ProtocolProgressService.ProgressIncTotalSteps("D12", 2);
-            ProtocolProgressService.ProgressStep("D12", 100);
-            ProtocolProgressService.ProgressStep("D12", -50);
-            ProtocolProgressService.ProgressFinalize("D12");
+            ProtocolProgressService.ProgressInitialize("ProgressTest");
+            ProtocolProgressService.ProgressUpdateTotalSteps("ProgressTest", 8);
+            ProtocolProgressService.ProgressStep("ProgressTest", 3);
+            ProtocolProgressService.ProgressIncTotalSteps("ProgressTest", 2);
+            ProtocolProgressService.ProgressStep("ProgressTest", 100);
+            ProtocolProgressService.ProgressStep("ProgressTest", -50);
+            ProtocolProgressService.ProgressFinalize("ProgressTest");
             Assert.Equal(new[] { 0, 0, 38, 30, 100, 0, 0 }, progress);
             Assert.False(ProtocolProgressService.InProgress);
 
             var proxy = new BaseDeviceProxy();
-            proxy.DoCommStatus("D12 status");
-            proxy.DoCommProgress("D12 no total", 1);
-            proxy.DoCommProgress("D12 block", 2, 5);
-            Assert.Equal(new[] { (BaseDeviceProxyCommEventMessageType.CommStatus, "D12 status", (object)null, (object)null),
-                                 (BaseDeviceProxyCommEventMessageType.CommProgress, "D12 block", 2, 5) },
+            proxy.DoCommStatus("ProgressTest status");
+            proxy.DoCommProgress("ProgressTest no total", 1);
+            proxy.DoCommProgress("ProgressTest block", 2, 5);
+            Assert.Equal(new[] { (BaseDeviceProxyCommEventMessageType.CommStatus, "ProgressTest status", (object)null, (object)null),
+                                 (BaseDeviceProxyCommEventMessageType.CommProgress, "ProgressTest block", 2, 5) },
                          status.Select(m => (m.MsgType, m.Msg, m.Argument1, m.Argument2)));
         }
 
         [Fact]
-        public void D13_DevCommandWords()
+        public void DevCommandWords()
         {
             var command = new MC4DevCommand(MC4DeviceCommandType.SetRealDate, 7, 9);
             Assert.Equal(new ushort[] { 0x2711, 7, 9, 0, 0 }, new[] { command.Argument1, command.Argument2, command.Argument3, command.Argument4, command.Argument5 });
@@ -112,7 +112,7 @@ namespace MC4.Tests
         }
 
         [Fact]
-        public async Task D14_Helpers()
+        public async Task ExtensionMethods()
         {
             Assert.Equal("Unable to open communication channel", CommChannelResult.OpenException.GetEnumDescription());
             Assert.Equal("Triggered", AbortFlagStates.Triggered.GetEnumDescription());
