@@ -50,9 +50,9 @@ namespace MC4Device_Host
 
                 // The top bit of this word carries the active ROM bank and the low 15 bits the
                 // port, so both fields come from one read. Example: 0x8003 gives bank 1, port 3.
-                ushort var = br.ReadUInt16();
-                this.ActivePortID = (ushort)(var & 0x7FFF);
-                this.ActiveROMBankID = (ushort)((var & 0x8000) >> 15);
+                ushort bankandport = br.ReadUInt16();
+                this.ActivePortID = (ushort)(bankandport & 0x7FFF);
+                this.ActiveROMBankID = (ushort)((bankandport & 0x8000) >> 15);
                 this.ActivePortSettings = br.ReadUInt16();
                 this.ActiveBaud = br.ReadUInt32();
             }

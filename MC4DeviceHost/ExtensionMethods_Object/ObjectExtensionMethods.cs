@@ -21,9 +21,9 @@ namespace MC4Device_Host.ExtensionMethods_Object
             {
                 // For view models generated at run time the base type carries the name the author
                 // wrote, so it is used instead of the generated type name.
-                Type bsettype = obj.GetType().BaseType;
-                if (bsettype != null)
-                    result = bsettype.Name + "." + sf.GetMethod().Name;
+                Type basetype = obj.GetType().BaseType;
+                if (basetype != null)
+                    result = basetype.Name + "." + sf.GetMethod().Name;
                 else
                     result = obj.GetType().Name + "." + sf.GetMethod().Name;
 
